@@ -204,6 +204,7 @@ namespace Unity.Automation.Players.WebGL
 
         private static void WriteLog(string msg)
         {
+            Console.WriteLine(msg);
         }
 
         private static bool IsWithinSourceDir(string sourceDir, string filePath)

@@ -76,7 +76,7 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
-    public void Root_ServesIndexWithNoCacheAndCrossOriginHeaders()
+    public void Root_ServesIndexWithNoCacheAndCrossOriginHeaders_AndLogsIt()
     {
         StartServer();
 
@@ -92,6 +92,7 @@ public class ServerTests : IDisposable
         Assert.Equal("cross-origin", Header(response, "Cross-Origin-Resource-Policy"));
         Assert.Null(Header(response, "Accept-Ranges"));
         Assert.Contains("Starting web server at http://localhost:" + m_Port + "/", m_Console.ToString());
+        Assert.Contains("Handling request: /", m_Console.ToString());
     }
 
     [Fact]
@@ -131,6 +132,7 @@ public class ServerTests : IDisposable
 
         Assert.Equal(HttpStatusCode.NotFound, Get("/missing.html").StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, Get("/..%2fsecret.txt").StatusCode);
+        Assert.Contains("Not found.", m_Console.ToString());
     }
 
     [Fact]

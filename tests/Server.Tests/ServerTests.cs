@@ -83,7 +83,7 @@ public class ServerTests : IDisposable
         var response = Get("/");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Equal("<html>index</html>", response.Content.ReadAsStringAsync().Result);
+        Assert.Equal("<html>index</html>", new StreamReader(response.Content.ReadAsStream()).ReadToEnd());
         Assert.Equal("no-cache, no-store, must-revalidate", Header(response, "Cache-Control"));
         Assert.Equal("no-cache", Header(response, "Pragma"));
         Assert.Equal("0", Header(response, "Expires"));

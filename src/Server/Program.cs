@@ -18,10 +18,10 @@ public class Program
         string sourceDir = args[0];
 
         int port = 80;
-        if (!(args.Length < 2))
+        if (args.Length >= 2)
             port = int.Parse(args[1]);
 
-        if (!(args.Length < 3))
+        if (args.Length >= 3)
         {
             int pid = int.Parse(args[2]);
             monitorProcess = Process.GetProcessById(pid);

@@ -29,7 +29,7 @@ public class Program
 
         SimpleWebServer.Start(sourceDir, port);
 
-        Console.CancelKeyPress += new ConsoleCancelEventHandler((sender, e) => { SimpleWebServer.Stop(); });
+        Console.CancelKeyPress += (sender, e) => { SimpleWebServer.Stop(); };
 
         while (true)
         {
